@@ -5,7 +5,7 @@
  * values into the base-class state in Fahrenheit or Celsius. Each command moves the zone onto a
  * program before writing to it. That program is the zone's manual program, or an override program
  * seeded from the cached setpoints and held, or the away program while the hub is away; the result
- * is sent through the hub's assignProgram.
+ * is sent through the hub's doHttpPost.
  */
 using System;
 using System.Collections.Generic;
@@ -554,11 +554,11 @@ namespace SOLNOTEC.Devices
 			useSingleSetPoint = singlesp;
 
 			modes.Clear();
-			modes.Add(SOLNOTECLennox.cLennoxOff, SOLNOTECLennox.cModeOff);
-			if (heatingOption) modes.Add(SOLNOTECLennox.cLennoxHeat, SOLNOTECLennox.cModeHeat);
-			if (coolingOption) modes.Add(SOLNOTECLennox.cLennoxCool, SOLNOTECLennox.cModeCool);
+			modes.Add(cLennoxOff, SOLNOTECLennox.cModeOff);
+			if (heatingOption) modes.Add(cLennoxHeat, SOLNOTECLennox.cModeHeat);
+			if (coolingOption) modes.Add(cLennoxCool, SOLNOTECLennox.cModeCool);
 			// The dual mode is offered only when the zone supports both heating and cooling.
-			if (heatingOption && coolingOption) modes.Add(SOLNOTECLennox.cLennoxDual, SOLNOTECLennox.cModeAuto);
+			if (heatingOption && coolingOption) modes.Add(cLennoxDual, SOLNOTECLennox.cModeAuto);
 
 			fanModes.Clear();
 			fanModes.Add(SOLNOTECLennox.cFanModeLow, SOLNOTECLennox.cSmartLow);
@@ -629,15 +629,15 @@ namespace SOLNOTEC.Devices
 		{
 			string s = mode ?? string.Empty;
 			if (s == SOLNOTECLennox.cModeOff)
-				return SOLNOTECLennox.cLennoxOff;
+				return cLennoxOff;
 			if (s == SOLNOTECLennox.cModeHeat)
-				return SOLNOTECLennox.cLennoxHeat;
+				return cLennoxHeat;
 			if (s == SOLNOTECLennox.cModeCool)
-				return SOLNOTECLennox.cLennoxCool;
+				return cLennoxCool;
 			if (s == SOLNOTECLennox.cModeAuto)
-				return SOLNOTECLennox.cLennoxDual;
+				return cLennoxDual;
 			if (s == SOLNOTECLennox.cModeManualEmergency)
-				return SOLNOTECLennox.cLennoxEmergency;
+				return cLennoxEmergency;
 			return mode;
 		}
 
@@ -712,7 +712,7 @@ namespace SOLNOTEC.Devices
 		bool requestProgram(int programId)
 		{
 			onConsole?.Invoke(@"[" + Name + @"]  requestProgram " + programId);
-			return _hub.assignProgram(createZoneConfig(new JObject { ["programId"] = programId }));
+			return _hub.doHttpPost(createZoneConfig(new JObject { ["programId"] = programId }));
 		}
 		/// <summary>
 		/// Sets or clears the temporary hold that points this zone at its override program; the
@@ -730,7 +730,7 @@ namespace SOLNOTEC.Devices
 				["until"] = @"bedtime"
 			};
 
-			return _hub.assignProgram(createZoneConfig(new JObject { ["holdActivity"] = holdActivity }));
+			return _hub.doHttpPost(createZoneConfig(new JObject { ["holdActivity"] = holdActivity }));
 		}
 		/// <summary>
 		/// Returns the program id the next setpoint write should target, or -1 on failure. While
@@ -748,9 +748,9 @@ namespace SOLNOTEC.Devices
 			if (isOverride) return cOverrideBase + zoneId;
 
 			JObject toSend;
-			lock (_hub.deviceConfig)
+			lock (_hub.syncObj())
 			{
-				// The copy is taken while holding the hub's deviceConfig lock.
+				// The copy is taken while holding the hub's shared lock.
 				toSend = (JObject)lastConfig.DeepClone();
 			}
 			toSend.Remove("zoneId"); 
@@ -762,7 +762,7 @@ namespace SOLNOTEC.Devices
 				_hub.onError?.Invoke(Name + @"  makeManual MISSING systemMode/fanMode/temperatureF");
 				return -1;
 			}
-			if (!_hub.assignProgram(createScheduleProgram(cOverrideBase + zoneId, toSend))) return -1;
+			if (!_hub.doHttpPost(createScheduleProgram(cOverrideBase + zoneId, toSend))) return -1;
 			if (!requestHoldOn(true)) return -1;
 			return cOverrideBase + zoneId;
 		}
@@ -778,7 +778,7 @@ namespace SOLNOTEC.Devices
 				// used for setpoints. The zone is switched to manual first, and nothing is written
 				// if that request fails.
 				if (!isManual && !requestProgram(cManualBase + zoneId)) return;
-				_hub.assignProgram(createScheduleProgram(cManualBase + zoneId, new JObject { ["systemMode"] = value }));
+				_hub.doHttpPost(createScheduleProgram(cManualBase + zoneId, new JObject { ["systemMode"] = value }));
 			}
 			catch (Exception e)
 			{
@@ -796,7 +796,7 @@ namespace SOLNOTEC.Devices
 				// A fan change is written to whatever program makeManual returns, and is dropped
 				// if that returns -1.
 				var programId = makeManual();
-				if (programId >= 0) _hub.assignProgram(createScheduleProgram(programId, new JObject { ["fanMode"] = value }));
+				if (programId >= 0) _hub.doHttpPost(createScheduleProgram(programId, new JObject { ["fanMode"] = value }));
 			}
 			catch (Exception e)
 			{
@@ -872,7 +872,7 @@ namespace SOLNOTEC.Devices
 			if (programId < 0) return;
 
 			// The Fahrenheit values are truncated to integers; Celsius keeps its half degrees.
-			_hub.assignProgram(createScheduleProgram(programId,
+			_hub.doHttpPost(createScheduleProgram(programId,
 				new JObject
 				{
 					["hsp"] = (int)hf,
@@ -888,7 +888,7 @@ namespace SOLNOTEC.Devices
 			toFC(SP, out f, out c);
 			var programId = makeManual();
 			if (programId < 0) return;
-			_hub.assignProgram(createScheduleProgram(programId, new JObject { ["sp"] = (int)f, ["spC"] = c }));
+			_hub.doHttpPost(createScheduleProgram(programId, new JObject { ["sp"] = (int)f, ["spC"] = c }));
 		}
 		public override void setHeatTemp(double temp)
 		{

@@ -289,13 +289,13 @@ namespace SOLNOTEC.Devices
                     // isZoneAddressable.
                     foreach (LennoxZone zone in mZones.Values.Where(isToLink))
                     {
-                        zone.setUsingCelsius(celsius, singleSetPoint);
-                        zone.setAway(away, singleSetPoint);
+                        zone.updateMode(celsius, singleSetPoint);
+                        zone.sync(away, singleSetPoint);
                         // On a relink, zones with a cached JSON were reported before and are
-                        // skipped; otherwise setAction caches the JSON so parseCallback later
+                        // skipped; otherwise lastTemp caches the JSON so parseCallback later
                         // treats a change as an update, not a second add.
-                        if (wasReady && (zone.getName() != string.Empty)) continue; // have high chance already linked
-                        zone.setAction(zone.ToString()); // ensure in cache so add happens next
+                        if (wasReady && (zone.lastTemp != string.Empty)) continue; // have high chance already linked
+                        zone.lastTemp = zone.ToString(); // ensure in cache so add happens next
                         adds.Add(zone);
                     }
                 }
@@ -504,8 +504,8 @@ namespace SOLNOTEC.Devices
                 {
                     if (zone.isAvailable == isOnline) continue; // no change so skip it
                     zone.isAvailable = isOnline;
-                    if (zone.getName() == string.Empty) continue; // not yet linked so done       
-                    zone.setAction(zone.ToString());
+                    if (zone.lastTemp == string.Empty) continue; // not yet linked so done       
+                    zone.lastTemp = zone.ToString();
                     updates.Add(zone);
                 }
                 if (mIsDisposed) return; // aborted dispose
@@ -525,6 +525,18 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke($"SOLNOTECLennox: updateZone, zone = {zone}");
             onUpdate?.Invoke(zone);
+        }
+
+        /// <summary>Brings a zone up to date and reports it.</summary>
+        internal void sync(LennoxZone zone)
+        {
+            onConsole?.Invoke($"SOLNOTECLennox: sync, zoneId = {zone.zoneId}");
+            lock (mLock)
+            {
+                zone.sync(away, singleSetPoint);
+                zone.lastTemp = zone.ToString();
+            }
+            updateZone(zone);
         }
 
         /// <summary>Gets a double and returns default for bad value.</summary>
@@ -595,18 +607,18 @@ namespace SOLNOTEC.Devices
                     // Zones that are not ready, not included or without an id are skipped and
                     // their cache is left untouched.
                     if (!zone.isReady || !isZoneIncluded(zone) || !isZoneAddressable(zone)) continue;
-                    zone.setUsingCelsius(celsius, singleSetPoint);
-                    zone.setAway(away, singleSetPoint);
+                    zone.updateMode(celsius, singleSetPoint);
+                    zone.sync(away, singleSetPoint);
                     string json = zone.ToString();
                     // Unreported zones are added here only once mReady is set; before that Link
                     // adds them. An unchanged JSON raises no update.
-                    if (zone.getName() == string.Empty) // not linked yet
+                    if (zone.lastTemp == string.Empty) // not linked yet
                     {
                         if (mReady) adds.Add(zone);
                     }
-                    else if (json != zone.getName()) updates.Add(zone);
+                    else if (json != zone.lastTemp) updates.Add(zone);
                     // Caching the latest JSON makes the next comparison detect only real changes.
-                    zone.setAction(json);
+                    zone.lastTemp = json;
                 }
                 // Lets Link stop waiting only when device data arrived and at least one included,
                 // ready zone has its own id.
@@ -627,7 +639,7 @@ namespace SOLNOTEC.Devices
             string id = ((SerialNumber != string.Empty) ? SerialNumber : (isS40 ? mS40Number : string.Empty));
             if (id == string.Empty && isS40 && mReady) id = Address;
             if (id == string.Empty) return false;
-            zone.setSerialAndModel(id, Model);
+            zone.init(id, Model);
             return true;
         }
 
@@ -787,7 +799,7 @@ namespace SOLNOTEC.Devices
                     lennox = new LennoxZone(this, zone) { onConsole = onConsole, onException = onException };
                     mZones[zone] = lennox;
                 }
-                lennox.setPairings(jmeta);
+                lennox.updateConfig(jmeta);
             }
         }
 
@@ -805,7 +817,7 @@ namespace SOLNOTEC.Devices
                 if (!mZones.TryGetValue(feature - 16, out lennox) || !lennox.isManual) continue;
                 JArray jqueue = jfeature["scheduleStatus"]?["entryQueue"] as JArray;
                 JObject current = jqueue?.OfType<JObject>().FirstOrDefault(queue => queue["isCurrent"]?.Value<bool>() == true);
-                if (current?["event"] is JObject jevent) lennox.setAction(jevent);
+                if (current?["event"] is JObject jevent) lennox.updateSetPoints(jevent);
             }
         }
 
