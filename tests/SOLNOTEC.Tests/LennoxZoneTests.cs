@@ -1,5 +1,4 @@
 using System.Linq;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -7,8 +6,6 @@ namespace SOLNOTEC.Tests
 {
     public class LennoxZoneTests
     {
-        static string[] json(JToken[] sent) { return sent.Select(data => data.ToString(Formatting.None)).ToArray(); }
-
         const string cManual0 = "{\"zoneConfig\":[{\"zoneConfig\":{\"programId\":16},\"zoneId\":0}]}";
 
         static string activity(int programId, string setpoints)
@@ -23,10 +20,10 @@ namespace SOLNOTEC.Tests
             linked.Zone(0).sendModeCommand("nonsense");
             Assert.Empty(linked.Sent());
             linked.Zone(0).sendModeCommand("heat and cool");
-            Assert.Equal(new[] { cManual0, activity(16, "{\"systemMode\":\"auto\"}") }, json(linked.Sent()));
+            Assert.Equal(new[] { cManual0, activity(16, "{\"systemMode\":\"auto\"}") }, linked.Sent());
             Assert.NotNull(linked.Push("{\"pairings\":[{\"id\":0,\"zoneConfig\":{\"programId\":16}}]}"));
             linked.Zone(0).sendModeCommand("cool");
-            Assert.Equal(activity(16, "{\"systemMode\":\"cool\"}"), json(linked.Sent()).Last());
+            Assert.Equal(activity(16, "{\"systemMode\":\"cool\"}"), linked.Sent().Last());
         }
 
         [Fact]
@@ -39,10 +36,10 @@ namespace SOLNOTEC.Tests
                 activity(32, "{\"systemMode\":\"heat\",\"fanMode\":\"automatic\",\"hsp\":68,\"hspC\":20,\"csp\":76,\"cspC\":24.5,\"sp\":72,\"spC\":22}"),
                 "{\"zoneConfig\":[{\"zoneConfig\":{\"holdActivity\":{\"programId\":32,\"fan\":\"off\",\"isTemporary\":true,\"mode\":\"heat_cool\",\"until\":\"bedtime\"}},\"zoneId\":0}]}",
                 activity(32, "{\"fanMode\":\"high\"}")
-            }, json(linked.Sent()));
+            }, linked.Sent());
             Assert.NotNull(linked.Push("{\"device\":{\"enabled\":true}}"));
             linked.Zone(0).sendFanCommand("Low");
-            Assert.Equal(activity(24, "{\"fanMode\":\"low\"}"), json(linked.Sent()).Last());
+            Assert.Equal(activity(24, "{\"fanMode\":\"low\"}"), linked.Sent().Last());
         }
 
         [Fact]
@@ -51,10 +48,10 @@ namespace SOLNOTEC.Tests
             using var linked = new Linked();
             linked.Zone(0).sendSmartCommand("Away");
             linked.Zone(0).sendSmartCommand("Manual");
-            Assert.Equal(new[] { "{\"device\":{\"enabled\":true}}", cManual0 }, json(linked.Sent()));
+            Assert.Equal(new[] { "{\"device\":{\"enabled\":true}}", cManual0 }, linked.Sent());
             Assert.NotNull(linked.Push("{\"device\":{\"enabled\":true},\"pairings\":[{\"id\":0,\"zoneConfig\":{\"programId\":16}}]}"));
             linked.Zone(0).sendSmartCommand("Schedule");
-            Assert.Equal(new[] { "{\"device\":{\"enabled\":false}}", "{\"zoneConfig\":[{\"zoneConfig\":{\"programId\":1},\"zoneId\":0}]}" }, json(linked.Sent()).Skip(2));
+            Assert.Equal(new[] { "{\"device\":{\"enabled\":false}}", "{\"zoneConfig\":[{\"zoneConfig\":{\"programId\":1},\"zoneId\":0}]}" }, linked.Sent().Skip(2));
         }
 
         [Theory]
@@ -69,7 +66,7 @@ namespace SOLNOTEC.Tests
                 if (single) ((JArray)data["connectionDetails"][0]["data"]["groups"]).Add(JObject.Parse("{\"value\":{\"paramAbbr\":525,\"value\":\"SmartAway\"}}"));
             });
             linked.Zone(0).setHeatTemp(temp);
-            Assert.Equal(activity(32, setpoints), json(linked.Sent()).Last());
+            Assert.Equal(activity(32, setpoints), linked.Sent().Last());
         }
 
         [Fact]
@@ -77,10 +74,10 @@ namespace SOLNOTEC.Tests
         {
             using var linked = new Linked();
             linked.Zone(0).setCoolTemp(69);
-            Assert.Equal(activity(32, "{\"hsp\":66,\"hspC\":19.0,\"csp\":69,\"cspC\":20.5}"), json(linked.Sent()).Last());
+            Assert.Equal(activity(32, "{\"hsp\":66,\"hspC\":19.0,\"csp\":69,\"cspC\":20.5}"), linked.Sent().Last());
             Assert.NotNull(linked.Push("{\"pairings\":[{\"id\":0,\"zoneStatus\":{\"setpoints\":{\"systemMode\":\"auto\"}}}]}"));
             linked.Zone(0).setAutoTemp(74);
-            Assert.Equal(activity(32, "{\"hsp\":70,\"hspC\":21.0,\"csp\":78,\"cspC\":25.5}"), json(linked.Sent()).Last());
+            Assert.Equal(activity(32, "{\"hsp\":70,\"hspC\":21.0,\"csp\":78,\"cspC\":25.5}"), linked.Sent().Last());
         }
 
         [Fact]

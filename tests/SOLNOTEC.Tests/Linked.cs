@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using LennoxController;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SOLNOTEC.Devices;
 
@@ -54,8 +55,8 @@ namespace SOLNOTEC.Tests
             return Updates.TryTake(out string update, seconds * 1000) ? update : null;
         }
 
-        /// <summary>The data of each envelope posted to the controller.</summary>
-        public JToken[] Sent() { return Stub.Sent.Select(envelope => envelope["data"]).ToArray(); }
+        /// <summary>The data of each envelope posted to the controller, as compact JSON.</summary>
+        public string[] Sent() { return Stub.Sent.Select(envelope => envelope["data"].ToString(Formatting.None)).ToArray(); }
 
         public void Dispose()
         {
