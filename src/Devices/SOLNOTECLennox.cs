@@ -253,7 +253,7 @@ namespace SOLNOTEC.Devices
                 }
                 if ((port <= 0) || (port > 65535)) port = cPort;
                 Address = ((port == cPort) ? host : $"{host}:{port}");
-                mBaseAddress = $"http://{host}:{port}";
+                mBaseAddress = $"{((port == cPort) ? "https" : "http")}://{host}:{port}";
                 bool wasReady;
                 // Captured before relinking so zones already reported by an earlier Link are not
                 // added again.

@@ -1,6 +1,9 @@
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SOLNOTEC.Devices;
 using Xunit;
@@ -33,6 +36,20 @@ namespace SOLNOTEC.Tests
             using var linked = new Linked(data => data.RemoveAll(), hub => hub.firstSeconds = 1);
             Assert.Contains(linked.Errors, error => error.Contains("Did not connect"));
             Assert.Empty(linked.Adds);
+        }
+
+        [Fact]
+        public void Link_SpeaksTlsOnTheDefaultPort()
+        {
+            using var hub = new SOLNOTECLennox { firstSeconds = 1 };
+            var listener = new TcpListener(IPAddress.Loopback, SOLNOTECLennox.cPort);
+            listener.Start();
+            var first = Task.Run(() => { using var client = listener.AcceptTcpClient(); return client.GetStream().ReadByte(); });
+            hub.Link("127.0.0.1");
+            bool connected = first.Wait(10000);
+            listener.Stop();
+            Assert.True(connected);
+            Assert.Equal(0x16, first.Result); // a TLS handshake record, not a plain HTTP request line
         }
 
         [Fact]
