@@ -614,7 +614,8 @@ namespace SOLNOTEC.Devices
                     // adds them. An unchanged JSON raises no update.
                     if (zone.lastTemp == string.Empty) // not linked yet
                     {
-                        if (mReady) adds.Add(zone);
+                        if (!mReady) continue; // leave uncached so Link adds it
+                        adds.Add(zone);
                     }
                     else if (json != zone.lastTemp) updates.Add(zone);
                     // Caching the latest JSON makes the next comparison detect only real changes.
