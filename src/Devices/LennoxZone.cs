@@ -645,17 +645,17 @@ namespace SOLNOTEC.Devices
 		/// Used by toFC on a Fahrenheit value; converts it to Celsius rounded to the nearest 0.5.
 		/// For example, 72 gives 22.22, which becomes 22.
 		/// </summary>
-		static double cToFAdj(double celsius)
+		static double fToCAdj(double fahrenheit)
 		{
-			return Math.Round(((celsius - 32) * 5) / 9 * 2, MidpointRounding.AwayFromZero) / 2;
+			return Math.Round(((fahrenheit - 32) * 5) / 9 * 2, MidpointRounding.AwayFromZero) / 2;
 		}
 		/// <summary>
 		/// Used by toFC on a Celsius value; converts it to whole-degree Fahrenheit. For example, 22
 		/// gives 71.6, which becomes 72.
 		/// </summary>
-		static double fToCAdj(double fahrenheit)
+		static double cToFAdj(double celsius)
 		{
-			return Math.Round(fahrenheit * 9 / 5 + 32, MidpointRounding.AwayFromZero);
+			return Math.Round(celsius * 9 / 5 + 32, MidpointRounding.AwayFromZero);
 		}
 		/// <summary>
 		/// Rounds the input in the display unit first: Celsius to 0.5, Fahrenheit to whole degrees.
@@ -666,12 +666,12 @@ namespace SOLNOTEC.Devices
 			if (isCentigrade)
 			{
 				C = Math.Round(value * 2, MidpointRounding.AwayFromZero) / 2;
-				F = fToCAdj(C);
+				F = cToFAdj(C);
 			}
 			else
 			{
 				F = Math.Round(value, MidpointRounding.AwayFromZero);
-				C = cToFAdj(F);
+				C = fToCAdj(F);
 			}
 		}
 		/// <summary>
