@@ -177,7 +177,7 @@ namespace SOLNOTEC.Devices
         private bool mCentral = false;
 
         /// <summary>Returns true if the device is product type S40.</summary>
-        public bool isS40 { get { return ((string.Equals(productType, "S40", StringComparison.OrdinalIgnoreCase)) ? true : false); } }
+        public bool isS40 { get { return string.Equals(productType, "S40", StringComparison.OrdinalIgnoreCase); } }
 
         /// <summary>Default constructor.</summary>
         public SOLNOTECLennox()
@@ -233,7 +233,7 @@ namespace SOLNOTEC.Devices
             // hyphens and dots are allowed and the name must not be all digits, so "host_1" and an
             // empty string are rejected.
             if (IPAddress.TryParse(host ?? String.Empty, out _)) return true;
-            return (Regex.IsMatch(host ?? String.Empty, @"^[A-Za-z\-0-9\.]+$") && (!Regex.IsMatch(host, @"^[0-9]+$"))) ? true : false;
+            return Regex.IsMatch(host ?? String.Empty, @"^[A-Za-z\-0-9\.]+$") && (!Regex.IsMatch(host, @"^[0-9]+$"));
         }
 
         /// <summary>Begins linking the device.</summary>
@@ -651,7 +651,7 @@ namespace SOLNOTEC.Devices
             // a count of 0 includes every paired zone.
             if (zone.zoneId == 0) return true; // zone 0 is always linked
             if (central) return false; // indicates a central device, so don't link indoor devices
-            return ((mZoneCount == 0) || (zone.zoneId < mZoneCount)) ? true : false; // link up to defined zones or if none, anything you find
+            return (mZoneCount == 0) || (zone.zoneId < mZoneCount); // link up to defined zones or if none, anything you find
         }
 
         /// <summary>Parses response to controller inquiry.</summary>
@@ -876,10 +876,10 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Return true if this is a zone to link up.</summary>
-        private bool isToLink(LennoxZone zone) { return (zone.isReady && isZoneIncluded(zone) && isZoneAddressable(zone)) ? true : false; }
+        private bool isToLink(LennoxZone zone) { return zone.isReady && isZoneIncluded(zone) && isZoneAddressable(zone); }
         
         /// <summary>Return true if this zone is paired.</summary>
-        private bool hasPairing(LennoxZone zone) { return (zone.isReady && isZoneIncluded(zone) && !string.IsNullOrEmpty(zone.ID)) ? true : false; }
+        private bool hasPairing(LennoxZone zone) { return zone.isReady && isZoneIncluded(zone) && !string.IsNullOrEmpty(zone.ID); }
         #endregion
 
         /// <summary>Poll loop state.</summary>
