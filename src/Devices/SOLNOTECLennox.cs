@@ -251,7 +251,7 @@ namespace SOLNOTEC.Devices
                     onInvalidIP?.Invoke();
                     return;
                 }
-                if ((port <= 0) || (port > 65535)) port = cPort;
+                if ((port <= 0) || (port > IPEndPoint.MaxPort)) port = cPort;
                 Address = ((port == cPort) ? host : $"{host}:{port}");
                 mBaseAddress = $"{((port == cPort) ? "https" : "http")}://{host}:{port}";
                 bool wasReady;
@@ -813,9 +813,9 @@ namespace SOLNOTEC.Devices
             {
                 int feature = (int)getDouble(jfeature, "id", -1);
                 LennoxZone lennox;
-                // A feature id maps to the zone keyed 16 below it, so id 17 updates zone 1; only
-                // manual zones take the event of the queue entry marked current.
-                if (!mZones.TryGetValue(feature - 16, out lennox) || !lennox.isManual) continue;
+                // A feature id is a zone's manual program id, so id 17 updates zone 1; only manual
+                // zones take the event of the queue entry marked current.
+                if (!mZones.TryGetValue(feature - LennoxZone.cManualBase, out lennox) || !lennox.isManual) continue;
                 JArray jqueue = jfeature["scheduleStatus"]?["entryQueue"] as JArray;
                 JObject current = jqueue?.OfType<JObject>().FirstOrDefault(queue => queue["isCurrent"]?.Value<bool>() == true);
                 if (current?["event"] is JObject jevent) lennox.updateSetPoints(jevent);
