@@ -659,17 +659,17 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke($"SOLNOTECLennox: parseMessage");
             if (message == null) return;
-            JObject first = message["messages"] as JObject;
-            if (first != null)
+            JObject messages = message["messages"] as JObject;
+            if (messages != null)
             {
                 // Current values serve as defaults, so fields missing from a message keep their
                 // last value; any preference other than "Celsius" means Fahrenheit.
-                setName(getString(first, "name", Name));
-                setCelsius(string.Equals(getString(first, "tempStandardPreference", celsius ? "Celsius" : "Fahrenheit"), "Celsius", StringComparison.OrdinalIgnoreCase));
-                JObject second = first["compatibility"] as JObject;
-                if (second != null)
+                setName(getString(messages, "name", Name));
+                setCelsius(string.Equals(getString(messages, "tempStandardPreference", celsius ? "Celsius" : "Fahrenheit"), "Celsius", StringComparison.OrdinalIgnoreCase));
+                JObject compatibility = messages["compatibility"] as JObject;
+                if (compatibility != null)
                 {
-                    setProductType(getString(second, "productType", productType));
+                    setProductType(getString(compatibility, "productType", productType));
                     // Example: product type "S40" gives Model "LS40".
                     if (productType != string.Empty) Model = "L" + productType;
                 }
@@ -678,10 +678,10 @@ namespace SOLNOTEC.Devices
             JObject hvac = message["hvacPreferences"] as JObject;
             if (hvac != null)
             {
-                string stat = getString(hvac, "setBackType", string.Empty);
+                string setBackType = getString(hvac, "setBackType", string.Empty);
                 // An empty or missing setBackType keeps the previous central value; any other
                 // value than "Smart" clears it.
-                if (stat != string.Empty) setCentral(string.Equals(stat, "Smart", StringComparison.OrdinalIgnoreCase));
+                if (setBackType != string.Empty) setCentral(string.Equals(setBackType, "Smart", StringComparison.OrdinalIgnoreCase));
                 // A fractional count is truncated by the int cast.
                 mZoneCount = (int)getDouble(hvac, "numberOfZones", mZoneCount);
             }
@@ -694,11 +694,11 @@ namespace SOLNOTEC.Devices
             if (jarray == null) return;
             foreach (JObject jdata in jarray.OfType<JObject>())
             {
-                JObject device1 = jdata["fas"] as JObject;
-                if (device1 == null) continue;       
+                JObject fas = jdata["fas"] as JObject;
+                if (fas == null) continue;       
                 // Only module blocks whose status code is exactly 500 are read.
-                if ((int)getDouble(device1, "statusCode", 0) != 500) continue;
-                JArray jvalues = device1["fasData"] as JArray ?? new JArray();
+                if ((int)getDouble(fas, "statusCode", 0) != 500) continue;
+                JArray jvalues = fas["fasData"] as JArray ?? new JArray();
                 foreach(JObject jvalue in jvalues.OfType<JObject>())
                 {
                     JObject value = jvalue["parameters"] as JObject;
@@ -742,9 +742,9 @@ namespace SOLNOTEC.Devices
                         if (number != string.Empty) mS40Number = number;
                     }
                 }
-                foreach (JObject jstat in (data["groups"] as JArray ?? new JArray()).OfType<JObject>())
+                foreach (JObject group in (data["groups"] as JArray ?? new JArray()).OfType<JObject>())
                 {
-                    JObject value = jstat["value"] as JObject;
+                    JObject value = group["value"] as JObject;
                     if (value == null) continue;
                     switch ((int)getDouble(value, "paramAbbr", 0))
                     {
@@ -788,9 +788,9 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("SOLNOTECLennox: parsePairings");
             if (jarray == null) return;         
-            foreach (JObject jmeta in jarray.OfType<JObject>())
+            foreach (JObject pairing in jarray.OfType<JObject>())
             {
-                int zone = (int)getDouble(jmeta, "id", -1);
+                int zone = (int)getDouble(pairing, "id", -1);
                 // Pairing ids outside 0 to cMaxZones - 1 are ignored; an existing zone is reused,
                 // so repeated pairings only refresh it.
                 if ((zone < 0) || (zone >= cMaxZones)) continue;
@@ -800,7 +800,7 @@ namespace SOLNOTEC.Devices
                     lennox = new LennoxZone(this, zone) { onConsole = onConsole, onException = onException };
                     mZones[zone] = lennox;
                 }
-                lennox.updateConfig(jmeta);
+                lennox.updateConfig(pairing);
             }
         }
 
