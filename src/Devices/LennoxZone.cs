@@ -86,7 +86,7 @@ namespace SOLNOTEC.Devices
 		/// Cache of every setpoint key received; makeManual copies it to seed the override program.
 		/// </summary>
 		JObject                    _lastConfig = new JObject();
-		string                     _lastTemp = string.Empty;
+		string                     _lastReport = string.Empty;
 
 		internal LennoxZone(SOLNOTECLennox hub, int zoneId)
 		{
@@ -346,15 +346,15 @@ namespace SOLNOTEC.Devices
 				this._lastConfig = value;
 			}
 		}
-		internal string lastTemp
+		internal string lastReport
 		{
 			get
 			{
-				return this._lastTemp;
+				return this._lastReport;
 			}
 			 set
 			{
-				this._lastTemp = value;
+				this._lastReport = value;
 			}
 		}
 		/// <summary>

@@ -291,11 +291,11 @@ namespace SOLNOTEC.Devices
                     {
                         zone.updateMode(celsius, singleSetPoint);
                         zone.sync(away, singleSetPoint);
-                        // On a relink, zones with a cached JSON were reported before and are
-                        // skipped; otherwise lastTemp caches the JSON so parseCallback later
+                        // On a relink, zones with a cached report were reported before and are
+                        // skipped; otherwise lastReport caches the report so parseCallback later
                         // treats a change as an update, not a second add.
-                        if (wasReady && (zone.lastTemp != string.Empty)) continue; // have high chance already linked
-                        zone.lastTemp = zone.ToString(); // ensure in cache so add happens next
+                        if (wasReady && (zone.lastReport != string.Empty)) continue; // have high chance already linked
+                        zone.lastReport = zone.ToString(); // ensure in cache so add happens next
                         adds.Add(zone);
                     }
                 }
@@ -504,8 +504,8 @@ namespace SOLNOTEC.Devices
                 {
                     if (zone.isAvailable == isOnline) continue; // no change so skip it
                     zone.isAvailable = isOnline;
-                    if (zone.lastTemp == string.Empty) continue; // not yet linked so done       
-                    zone.lastTemp = zone.ToString();
+                    if (zone.lastReport == string.Empty) continue; // not yet linked so done       
+                    zone.lastReport = zone.ToString();
                     updates.Add(zone);
                 }
                 if (mIsDisposed) return; // aborted dispose
@@ -534,7 +534,7 @@ namespace SOLNOTEC.Devices
             lock (mLock)
             {
                 zone.sync(away, singleSetPoint);
-                zone.lastTemp = zone.ToString();
+                zone.lastReport = zone.ToString();
             }
             updateZone(zone);
         }
@@ -609,17 +609,17 @@ namespace SOLNOTEC.Devices
                     if (!zone.isReady || !isZoneIncluded(zone) || !isZoneAddressable(zone)) continue;
                     zone.updateMode(celsius, singleSetPoint);
                     zone.sync(away, singleSetPoint);
-                    string json = zone.ToString();
+                    string report = zone.ToString();
                     // Unreported zones are added here only once mReady is set; before that Link
-                    // adds them. An unchanged JSON raises no update.
-                    if (zone.lastTemp == string.Empty) // not linked yet
+                    // adds them. An unchanged report raises no update.
+                    if (zone.lastReport == string.Empty) // not linked yet
                     {
                         if (!mReady) continue; // leave uncached so Link adds it
                         adds.Add(zone);
                     }
-                    else if (json != zone.lastTemp) updates.Add(zone);
-                    // Caching the latest JSON makes the next comparison detect only real changes.
-                    zone.lastTemp = json;
+                    else if (report != zone.lastReport) updates.Add(zone);
+                    // Caching the latest report makes the next comparison detect only real changes.
+                    zone.lastReport = report;
                 }
                 // Lets Link stop waiting only when device data arrived and at least one included,
                 // ready zone has its own id.
