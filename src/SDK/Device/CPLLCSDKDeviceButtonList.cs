@@ -24,17 +24,14 @@ namespace SOLNOTEC.SDK.Device {
 
         /// <summary>Creates the list of number buttons named after item.</summary>
         protected virtual CPLLCSDKExtensionUIButtonList newList (string item, int number) {
-            return new CPLLCSDKExtensionUIButtonList (far (), fas ().coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIButtonList (owner (), device ().coverType, 100, item, number);
         }
 
-        /// <summary>The device description.</summary>
-        protected SOLNOTECListButtonsDevice bfi () { return mDevice; }
+        /// <summary>The device description the list is drawn from.</summary>
+        protected SOLNOTECListButtonsDevice device () { return mDevice; }
 
         /// <summary>The owner.</summary>
-        protected ICPLLCOwner far () { return mOwner; }
-
-        /// <summary>The device description the list is drawn from.</summary>
-        protected SOLNOTECListButtonsDevice fas () { return mDevice; }
+        protected ICPLLCOwner owner () { return mOwner; }
     }
 
 } // SOLNOTEC.SDK.Device

@@ -26,8 +26,8 @@ namespace SOLNOTEC.SDK.Device {
         /// We reimplement the list to have direct access to the methods of the extension
         /// </summary>
         protected override CPLLCSDKExtensionUIButtonList newList (string item, int number) { 
-            onConsole?.Invoke (string.Format (ap.lg(-1622184938), bfi ().Name, item, number));
-            return new CPLLCSDKExtensionUIListInterlock (far (), fas ().coverType, 100, item, number);
+            onConsole?.Invoke (string.Format (ap.lg(-1622184938), device ().Name, item, number));
+            return new CPLLCSDKExtensionUIListInterlock (owner (), device ().coverType, 100, item, number);
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace SOLNOTEC.SDK.Device {
         public void setMode (string mode) { 
             // When _list is not an interlock list, the message is still written but the mode
             // change is skipped without error.
-            onConsole?.Invoke (ap.lg(-1622184881) + bfi ().Name + ap.lg(-1622150611) + mode);
+            onConsole?.Invoke (ap.lg(-1622184881) + device ().Name + ap.lg(-1622150611) + mode);
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode (mode);
         }
 
